@@ -502,7 +502,7 @@ namespace ChiliadTimerScript
             }
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(licenceUrl + token);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(ToServerUrl(licenceUrl + token));
                 req.Method = "GET";
                 req.Timeout = 10000;
                 using (HttpWebResponse response = (HttpWebResponse)req.GetResponse())
@@ -548,7 +548,7 @@ namespace ChiliadTimerScript
             try
             {
                 currentVersion = SCRIPT_VERSION;
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(versionCheckUrl);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(ToServerUrl(versionCheckUrl));
                 req.Method = "GET";
                 req.Timeout = 10000;
                 using (HttpWebResponse response = (HttpWebResponse)req.GetResponse())
@@ -2421,7 +2421,7 @@ namespace ChiliadTimerScript
             
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(fullUrl);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(ToServerUrl(fullUrl));
                 req.Method = "GET";
                 req.Timeout = 5000;
                 using (HttpWebResponse response = (HttpWebResponse)req.GetResponse())
@@ -2433,6 +2433,14 @@ namespace ChiliadTimerScript
             {
                 Notification.Show($"Erreur accès URL : {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// Adresse sur le serveur de SERVER_URL (chemin et paramètres inchangés)
+        /// </summary>
+        private string ToServerUrl(string url)
+        {
+            return keyBindings.ServerUrl.TrimEnd('/') + new Uri(url).PathAndQuery;
         }
 
         private void DrawStyledCenteredText(string text, float y)

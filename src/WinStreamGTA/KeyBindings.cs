@@ -49,6 +49,9 @@ namespace ChiliadTimerScript
         public bool WebhookEnabled { get; private set; } = true; // activer le webhook HTTP
         public int WebhookPort { get; private set; } = 8080; // port d\u2019\u00e9coute du webhook HTTP
         
+        // Adresse du serveur GarsaLor (licence, version, victoires et bonus)
+        public string ServerUrl { get; private set; } = "https://garsalor.example";
+        
         // Paramètres d'affichage des commentaires
         public float CommentTextSize { get; private set; } = 0.5f; // taille du texte des commentaires (0.5 = petit, 1.0 = normal, 1.5 = grand)
         public float CommentPositionY { get; private set; } = 0.85f; // position Y des commentaires (0.0 = haut de l'\u00e9cran, 1.0 = bas de l'\u00e9cran)
@@ -248,6 +251,10 @@ namespace ChiliadTimerScript
                             case "WEBHOOK_PORT":
                                 if (int.TryParse(value, out int webhookPort))
                                     WebhookPort = webhookPort;
+                                break;
+                                
+                            case "SERVER_URL":
+                                ServerUrl = value;
                                 break;
                                 
                             case "COMMENT_TEXT_SIZE":

@@ -20,6 +20,8 @@ namespace ChiliadTimerScript.Tests
         protected static readonly Vector3 Chiliad = new Vector3(501.77f, 5602.96f, 798.92f);
         protected static readonly Vector3 Airport = new Vector3(-1388.6f, -3111.61f, 13.94f);
         protected readonly string gameFolder = Path.Combine(Path.GetTempPath(), "chiliad-" + Guid.NewGuid().ToString("N"));
+        // Le serveur GarsaLor est attendu sur ce port de la machine (rien n'y écoute sans ServerTests).
+        protected readonly int serverPort = FreePort();
 
         protected GameTest()
         {
@@ -32,7 +34,7 @@ namespace ChiliadTimerScript.Tests
 
         protected void Start(string token, params string[] config)
         {
-            File.WriteAllLines("Scripts/WinStreamConfig.txt", new[] { "WEBHOOK_ENABLED=FALSE" }.Concat(config));
+            File.WriteAllLines("Scripts/WinStreamConfig.txt", new[] { "WEBHOOK_ENABLED=FALSE", $"SERVER_URL=http://127.0.0.1:{serverPort}" }.Concat(config));
             if (token != null) File.WriteAllText("Scripts/GarsaLorToken.txt", token);
             Host.Load(typeof(Main).Assembly.Location);
         }
@@ -66,7 +68,7 @@ namespace ChiliadTimerScript.Tests
             return port;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Directory.SetCurrentDirectory(Path.GetTempPath());
             Directory.Delete(gameFolder, true);
