@@ -393,7 +393,7 @@ namespace ChiliadTimerScript
         {
             if (displayComments.Count == 0) return;
 
-            float startY = 0.85f;
+            float startY = keyBindings.CommentPositionY;
             float lineHeight = 0.035f;
             int commentIndex = 0;
 
@@ -738,6 +738,7 @@ namespace ChiliadTimerScript
             if (isMenuVisible)
             {
                 gameMenu.HandleInput(e.KeyCode);
+                if (e.KeyCode == Keys.Escape) isMenuVisible = false;
             }
         }
 

@@ -35,10 +35,12 @@ namespace ChiliadTimerScript.Tests
         }
 
         [Fact]
-        public void MenuTeleportsToTheAirport()
+        public void MenuReopensAfterEscapeAndTeleportsToTheAirport()
         {
             Start("jeton");
 
+            Type("F10", "Escape");
+            Assert.DoesNotContain("Menu GarsaLor", Texts);
             Type("F10");
             Assert.Contains("Menu GarsaLor", Texts);
             Type("Down");
@@ -67,7 +69,7 @@ namespace ChiliadTimerScript.Tests
         public void WebhookShowsCommentsAndRunsActions()
         {
             int port = FreePort();
-            Start("jeton", "WEBHOOK_ENABLED=TRUE", $"WEBHOOK_PORT={port}");
+            Start("jeton", "WEBHOOK_ENABLED=TRUE", $"WEBHOOK_PORT={port}", "COMMENT_POSITION_Y=0.5");
             float start = Player.Position.DistanceTo(Chiliad);
 
             using (var client = new WebClient())
@@ -77,7 +79,7 @@ namespace ChiliadTimerScript.Tests
             }
             Type("");
 
-            Assert.Contains("bob: Salut le live", Texts);
+            Assert.Contains(Host.Frame, t => t.Text == "bob: Salut le live" && t.X == 0.5f && t.Y == 0.5f);
             Assert.Equal(start + 50f, Player.Position.DistanceTo(Chiliad), 1);
         }
 
