@@ -91,86 +91,86 @@ namespace ChiliadTimerScript
                         switch (key)
                         {
                             case "TP_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys tpKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys tpKey))
                                     TpKey = tpKey;
                                 break;
                                 
                             case "BONUS_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys bonusKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys bonusKey))
                                     BonusKey = bonusKey;
                                 break;
                                 
                             case "BONUS_DECREMENT_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys bonusDecrementKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys bonusDecrementKey))
                                     BonusDecrementKey = bonusDecrementKey;
                                 break;
                                 
                             case "PRISON_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys prisonKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys prisonKey))
                                     PrisonKey = prisonKey;
                                 break;
                                 
                             case "MENU_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys menuKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys menuKey))
                                     MenuKey = menuKey;
                                 break;
                                 
                             case "GPS_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys gpsKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys gpsKey))
                                     GpsKey = gpsKey;
                                 break;
                                 
                             case "PRISON_RELEASE_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys prisonReleaseKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys prisonReleaseKey))
                                     PrisonReleaseKey = prisonReleaseKey;
                                 break;
                                 
                             case "ARENA_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys arenaKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys arenaKey))
                                     ArenaKey = arenaKey;
                                 break;
                                 
                             case "ARENA_RELEASE_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys arenaReleaseKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys arenaReleaseKey))
                                     ArenaReleaseKey = arenaReleaseKey;
                                 break;
                                 
                             case "INVINCIBILITY_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys invincibilityKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys invincibilityKey))
                                     InvincibilityKey = invincibilityKey;
                                 break;
                                 
                             case "DANCE_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys danceKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys danceKey))
                                     DanceKey = danceKey;
                                 break;
                                 
                             case "STOP_DANCE_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys stopDanceKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys stopDanceKey))
                                     StopDanceKey = stopDanceKey;                                break;
                                 
                             case "CLOSER_TP_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys closerTpKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys closerTpKey))
                                     CloserTpKey = closerTpKey;
                                 break;
                                 
                             case "FARTHER_TP_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys fartherTpKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys fartherTpKey))
                                     FartherTpKey = fartherTpKey;
                                 break;
                                 
                             case "FUEL_FILL_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys fuelFillKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys fuelFillKey))
                                     FuelFillKey = fuelFillKey;
                                 break;
                                 
                             case "FUEL_EMPTY_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys fuelEmptyKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys fuelEmptyKey))
                                     FuelEmptyKey = fuelEmptyKey;
                                 break;
                                 
                             case "RESET_BONUS_KEY":
-                                if (Enum.TryParse(value.ToUpper(), out Keys resetBonusKey))
+                                if (Enum.TryParse(value.ToUpper(), true, out Keys resetBonusKey))
                                     ResetBonusKey = resetBonusKey;
                                 break;
                                 

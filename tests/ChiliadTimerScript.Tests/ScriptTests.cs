@@ -90,10 +90,11 @@ namespace ChiliadTimerScript.Tests
             bindings.Load();
             Assert.Contains("Fichier de configuration manquant", Host.Notifications.Last());
 
-            File.WriteAllLines("Scripts/WinStreamConfig.txt", new[] { "TP_KEY=f7", "TP_DISTANCE_METERS=50.5", "NB_POLICIERS=beaucoup", "BONUS_VALEUR=0" });
+            File.WriteAllLines("Scripts/WinStreamConfig.txt", new[] { "TP_KEY=f7", "STOP_DANCE_KEY=End", "TP_DISTANCE_METERS=50.5", "NB_POLICIERS=beaucoup", "BONUS_VALEUR=0" });
             bindings.Load();
 
             Assert.Equal(Keys.F7, bindings.TpKey);
+            Assert.Equal(Keys.End, bindings.StopDanceKey);
             Assert.Equal(50.5f, bindings.TpDistanceMeters);
             Assert.Equal(3, bindings.NbPoliciers);
             Assert.Equal(2, bindings.BonusValeur);
