@@ -76,31 +76,23 @@ namespace GTA.Native
                 case Hash.IS_WAYPOINT_ACTIVE:
                     return isWaypointActive;
 
-                // Les ressources demandées sont chargées aussitôt.
+                // Les ressources demandées (modèles, animations, effets) sont chargées aussitôt.
                 case Hash.REQUEST_MODEL:
-                    loadedResources.Add("model:" + arguments[0]);
+                case Hash.REQUEST_ANIM_DICT:
+                case Hash.REQUEST_NAMED_PTFX_ASSET:
+                    loadedResources.Add(arguments[0].ToString());
                     return null;
                 case Hash.HAS_MODEL_LOADED:
-                    return loadedResources.Contains("model:" + arguments[0]);
-                case Hash.SET_MODEL_AS_NO_LONGER_NEEDED:
-                    loadedResources.Remove("model:" + arguments[0]);
-                    return null;
-                case Hash.REQUEST_ANIM_DICT:
-                    loadedResources.Add("anim:" + arguments[0]);
-                    return null;
                 case Hash.HAS_ANIM_DICT_LOADED:
-                    return loadedResources.Contains("anim:" + arguments[0]);
-                case Hash.REMOVE_ANIM_DICT:
-                    loadedResources.Remove("anim:" + arguments[0]);
-                    return null;
-                case Hash.REQUEST_NAMED_PTFX_ASSET:
-                    loadedResources.Add("ptfx:" + arguments[0]);
-                    return null;
                 case Hash.HAS_NAMED_PTFX_ASSET_LOADED:
-                    return loadedResources.Contains("ptfx:" + arguments[0]);
+                    return loadedResources.Contains(arguments[0].ToString());
+                case Hash.SET_MODEL_AS_NO_LONGER_NEEDED:
+                case Hash.REMOVE_ANIM_DICT:
+                    loadedResources.Remove(arguments[0].ToString());
+                    return null;
 
                 case Hash.TASK_PLAY_ANIM:
-                    if (loadedResources.Contains("anim:" + arguments[1]))
+                    if (loadedResources.Contains(arguments[1].ToString()))
                         ((Ped)arguments[0]).Animation = arguments[1] + "/" + arguments[2];
                     return null;
                 case Hash.CLEAR_PED_TASKS_IMMEDIATELY:

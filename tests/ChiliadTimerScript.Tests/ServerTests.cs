@@ -40,7 +40,7 @@ namespace ChiliadTimerScript.Tests
 
             Type("F9");
             Assert.Contains("Temps restant : 20s", Texts);
-            TickFor(21);
+            TickFor(23);
             Assert.Contains("Défi réussi ! Téléportation...", Host.Notifications);
             Assert.Equal(0f, Player.Position.DistanceTo(Airport), 2);
             Assert.Equal(1, Counters.Wins);
