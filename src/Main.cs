@@ -1433,7 +1433,7 @@ namespace ChiliadTimerScript
                     if (speed > 2f)
                     {
                         TimeSpan timeLeft = TimeSpan.FromSeconds(distance / speed);
-                        eta = $" ({timeLeft.Minutes:D2}:{timeLeft.Seconds:D2})";
+                        eta = $" ({(int)timeLeft.TotalMinutes:D2}:{timeLeft.Seconds:D2})";
                     }
                 }
 
@@ -1454,7 +1454,7 @@ namespace ChiliadTimerScript
                     float bonusY = squareY;   
 
                     Function.Call(Hash.DRAW_RECT, bonusX, bonusY, 0.17f, 0.045f, 0, 0, 0, 160);
-                    DrawCustomText($"x{currentBonusLevel}  {remaining.Minutes:D2}:{remaining.Seconds:D2}", 
+                    DrawCustomText($"x{currentBonusLevel}  {(int)remaining.TotalMinutes:D2}:{remaining.Seconds:D2}", 
                         bonusX, bonusY - 0.018f, 0.75f, Color.Yellow, true, 7);
                 }
             }
@@ -2353,6 +2353,8 @@ namespace ChiliadTimerScript
             
             CallUrl(winzerowin + token);
             CallUrl(bonusEndUrl + token);
+            isBonusActive = false;
+            currentBonusLevel = 1;
             CallUrl(winUrl + win + "&token=" + token);
             Notification.Show($"Win défini : {win}");
         }

@@ -229,21 +229,21 @@ namespace ChiliadTimerScript
 
         private void HandleNumericInput(int digit)
         {
-            if (editingObjectif)
+            if (editingObjectif && statsSubOption == 0)
                 tempObjectif = (tempObjectif * 10) + digit;
-            else if (editingWin)
+            else if (editingWin && statsSubOption == 1)
                 tempWin = (tempWin * 10) + digit;
-            else if (editingDeaths && getLicenceStatus() == "1")
+            else if (editingDeaths && statsSubOption == 2 && getLicenceStatus() == "1")
                 tempDeaths = (tempDeaths * 10) + digit;
         }
 
         private void HandleBackspace()
         {
-            if (editingObjectif)
+            if (editingObjectif && statsSubOption == 0)
                 tempObjectif = tempObjectif / 10;
-            else if (editingWin)
+            else if (editingWin && statsSubOption == 1)
                 tempWin = tempWin / 10;
-            else if (editingDeaths && getLicenceStatus() == "1")
+            else if (editingDeaths && statsSubOption == 2 && getLicenceStatus() == "1")
                 tempDeaths = tempDeaths / 10;
         }
 

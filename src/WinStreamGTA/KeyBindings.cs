@@ -258,12 +258,12 @@ namespace ChiliadTimerScript
                                 break;
                                 
                             case "COMMENT_TEXT_SIZE":
-                                if (float.TryParse(value, out float commentTextSize))
+                                if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float commentTextSize))
                                     CommentTextSize = commentTextSize;
                                 break;
                                 
                             case "COMMENT_POSITION_Y":
-                                if (float.TryParse(value, out float commentPositionY))
+                                if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float commentPositionY))
                                     CommentPositionY = commentPositionY;
                                 break;
                                 
@@ -272,12 +272,12 @@ namespace ChiliadTimerScript
                                 break;
                                 
                             case "FUEL_FILL_PERCENT":
-                                if (float.TryParse(value, out float fuelFillPercent) && fuelFillPercent >= 0.0f && fuelFillPercent <= 100.0f)
+                                if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float fuelFillPercent) && fuelFillPercent >= 0.0f && fuelFillPercent <= 100.0f)
                                     FuelFillPercent = fuelFillPercent;
                                 break;
                                 
                             case "FUEL_EMPTY_PERCENT":
-                                if (float.TryParse(value, out float fuelEmptyPercent) && fuelEmptyPercent >= 0.0f && fuelEmptyPercent <= 100.0f)
+                                if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float fuelEmptyPercent) && fuelEmptyPercent >= 0.0f && fuelEmptyPercent <= 100.0f)
                                     FuelEmptyPercent = fuelEmptyPercent;
                                 break;
                                 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -90,14 +91,27 @@ namespace ChiliadTimerScript.Tests
             bindings.Load();
             Assert.Contains("Fichier de configuration manquant", Host.Notifications.Last());
 
-            File.WriteAllLines("Scripts/WinStreamConfig.txt", new[] { "TP_KEY=f7", "STOP_DANCE_KEY=End", "TP_DISTANCE_METERS=50.5", "NB_POLICIERS=beaucoup", "BONUS_VALEUR=0" });
-            bindings.Load();
+            File.WriteAllLines("Scripts/WinStreamConfig.txt", new[] { "TP_KEY=f7", "STOP_DANCE_KEY=End", "TP_DISTANCE_METERS=50.5", "NB_POLICIERS=beaucoup", "BONUS_VALEUR=0", "COMMENT_POSITION_Y=0.5" });
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try { bindings.Load(); }
+            finally { CultureInfo.CurrentCulture = culture; }
 
             Assert.Equal(Keys.F7, bindings.TpKey);
             Assert.Equal(Keys.End, bindings.StopDanceKey);
             Assert.Equal(50.5f, bindings.TpDistanceMeters);
             Assert.Equal(3, bindings.NbPoliciers);
             Assert.Equal(2, bindings.BonusValeur);
+            Assert.Equal(0.5f, bindings.CommentPositionY);
+        }
+
+        [Fact]
+        public void BonusHudCountsTheMinutesPastAnHour()
+        {
+            Start("jeton", "BONUS_DURATION=3600");
+
+            Type("F11", "F11");
+            Assert.Contains("x4  119:59", Texts);
         }
 
         [Fact]

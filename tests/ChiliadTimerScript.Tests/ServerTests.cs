@@ -66,10 +66,12 @@ namespace ChiliadTimerScript.Tests
         {
             Start("jeton");
 
-            Type("F10", "Right", "Right", "Right", "Right", "Enter", "D1", "D2", "Enter");
-            Assert.Equal(12, Counters.MaxWin);
-            Type("Down", "Enter", "D5", "Enter");
+            Type("F11", "F10", "Right", "Right", "Right", "Right", "Enter", "Down", "Enter", "D5", "Enter");
             Assert.Equal(5, Counters.Wins);
+            Type("Up", "D1", "D2", "Enter");
+            Assert.Equal(12, Counters.MaxWin);
+            Type("F11");
+            Assert.Equal(2, Counters.Bonus);
         }
 
         [Fact]
