@@ -24,7 +24,8 @@ namespace ChiliadTimerScript
         public Keys ArenaReleaseKey { get; private set; } = Keys.F5;
         public Keys InvincibilityKey { get; private set; } = Keys.F2;
         public Keys DanceKey { get; private set; } = Keys.F3;
-        public Keys StopDanceKey { get; private set; } = Keys.Delete;        public Keys CloserTpKey { get; private set; } = Keys.F2;
+        public Keys StopDanceKey { get; private set; } = Keys.Delete;
+        public Keys CloserTpKey { get; private set; } = Keys.F2;
         public Keys FartherTpKey { get; private set; } = Keys.F3;
         public Keys FuelFillKey { get; private set; } = Keys.Add; // Touche + du clavier numérique
         public Keys FuelEmptyKey { get; private set; } = Keys.Subtract; // Touche - du clavier numérique
@@ -47,14 +48,14 @@ namespace ChiliadTimerScript
         
         // Paramètres du webhook
         public bool WebhookEnabled { get; private set; } = true; // activer le webhook HTTP
-        public int WebhookPort { get; private set; } = 8080; // port d\u2019\u00e9coute du webhook HTTP
+        public int WebhookPort { get; private set; } = 8080; // port d'écoute du webhook HTTP
         
         // Adresse du serveur GarsaLor (licence, version, victoires et bonus)
         public string ServerUrl { get; private set; } = "https://garsalor.example";
         
         // Paramètres d'affichage des commentaires
         public float CommentTextSize { get; private set; } = 0.5f; // taille du texte des commentaires (0.5 = petit, 1.0 = normal, 1.5 = grand)
-        public float CommentPositionY { get; private set; } = 0.85f; // position Y des commentaires (0.0 = haut de l'\u00e9cran, 1.0 = bas de l'\u00e9cran)
+        public float CommentPositionY { get; private set; } = 0.85f; // position Y des commentaires (0.0 = haut de l'écran, 1.0 = bas de l'écran)
         
         // Paramètres du système d'essence
         public bool FuelEnabled { get; set; } = true; // activer le système d'essence
@@ -147,7 +148,8 @@ namespace ChiliadTimerScript
                                 
                             case "STOP_DANCE_KEY":
                                 if (Enum.TryParse(value.ToUpper(), true, out Keys stopDanceKey))
-                                    StopDanceKey = stopDanceKey;                                break;
+                                    StopDanceKey = stopDanceKey;
+                                break;
                                 
                             case "CLOSER_TP_KEY":
                                 if (Enum.TryParse(value.ToUpper(), true, out Keys closerTpKey))
@@ -304,5 +306,6 @@ namespace ChiliadTimerScript
             {
                 Notification.Show($"Erreur lors du chargement de la configuration : {ex.Message}");
             }
-        }    }
+        }
+    }
 }
