@@ -18,12 +18,12 @@ namespace ChiliadTimerScript
         private int timerSeconds;
         private const string tokenFilePath = "./Scripts/GarsaLorToken.txt";
         private const string configFilePath = "./Scripts/GarsaLorConfig.txt";
-        private const string apiUrl = "https://garsalor.example/addwinv2.php?win=1&token=";
+        private const string addWinUrl = "https://garsalor.example/addwinv2.php?win=1&token=";
         private const string bonusStartUrl = "https://garsalor.example/incrementbonus_gta_test.php?bonus=";
         private const string bonusEndUrl = "https://garsalor.example/bonus.php?bonus=1&token=";
         private const string objectifUrl = "https://garsalor.example/setmaxwin.php?maxwin=";
         private const string winUrl = "https://garsalor.example/addwinv2.php?win=";
-        private const string winzerowin = "https://garsalor.example/gestion/zerowin.php?token=";
+        private const string zeroWinUrl = "https://garsalor.example/gestion/zerowin.php?token=";
         private const string licenceUrl = "https://garsalor.example/gestion/getlicence.php?token=";
         private const string versionCheckUrl = "https://garsalor.example/update/gta_version.txt";
         public const string REMOVE_WIN_URL = "https://garsalor.example/removewin.php?&token=";
@@ -161,17 +161,15 @@ namespace ChiliadTimerScript
         private DateTime lastGpsUpdate = DateTime.MinValue;
         private readonly float gpsUpdateInterval = 0.03f;
 
-        // ========== SYSTÈME WEBHOOK TIKTOK ==========
+        // Système webhook TikTok
         private WebhookServer webhookServer = null;
         private Queue<TikTokComment> displayComments = new Queue<TikTokComment>();
         private const int maxDisplayComments = 5;
         private const int commentDisplayDuration = 8;
-        // ============================================
 
-        // ========== DÉTECTION DE MORT ==========
+        // Détection de mort
         private bool wasDeadLastTick = false;
         private DateTime lastDeathProcessed = DateTime.MinValue;
-        // =======================================
 
         // Système de carburant
         private float currentFuel = 100f;
@@ -886,7 +884,7 @@ namespace ChiliadTimerScript
                             var now = DateTime.Now;
                             if ((now - lastFuelConsumption).TotalSeconds >= keyBindings.FuelConsumptionInterval)
                             {
-                                float consumption = (keyBindings.FuelConsumptionRate * throttle);
+                                float consumption = keyBindings.FuelConsumptionRate * throttle;
                                 currentFuel -= consumption;
                                 if (currentFuel < 0) currentFuel = 0f;
                                 lastFuelConsumption = now;
@@ -900,19 +898,15 @@ namespace ChiliadTimerScript
                     }
                 }
 
-                // ========== WEBHOOK TIKTOK ==========
+                // Webhook TikTok
                 if (keyBindings.WebhookEnabled)
                 {
                     ProcessTikTokComments();
                     ProcessWebhookActions();
                 }
-                // ====================================
 
                 float time = Game.GameTime / 1000.0f;
-                var rainbowColor = GetRainbowColor(time);
-                int r = rainbowColor.r;
-                int g = rainbowColor.g;
-                int b = rainbowColor.b;
+                var (r, g, b) = GetRainbowColor(time);
                 Function.Call(Hash.DRAW_MARKER, 1, 
                     chiliadPosition.X, chiliadPosition.Y + 1f, chiliadPosition.Z - 2f, 
                     0f, 0f, 0f, 0f, 0f, 0f, 5.0f, 5.0f, 1.0f, 
@@ -1021,8 +1015,7 @@ namespace ChiliadTimerScript
 
                         if (keyBindings.LoseWinOnDeath && licenceStatus == "1" && !string.IsNullOrEmpty(token))
                         {
-                            string fullUrl = REMOVE_WIN_URL + token;
-                            CallUrl(fullUrl);
+                            CallUrl(REMOVE_WIN_URL + token);
                             Notification.Show("~r~Mort → -1 Win (perdue)");
                         }
                     }
@@ -1104,7 +1097,8 @@ namespace ChiliadTimerScript
                 Notification.Show($"Erreur Tick : {ex.Message}");
             }
         }
-        // ====================== MESSAGE WASTED PERSONNALISÉ ======================
+
+        // Message « Wasted » personnalisé
         private void DisplayCustomWastedMessage(string msg, int duration)
         {
             Scaleform scaleform = new Scaleform("MP_BIG_MESSAGE_FREEMODE");
@@ -1145,9 +1139,9 @@ namespace ChiliadTimerScript
             Function.Call(Hash.SET_TEXT_FONT, 7);
             Function.Call(Hash.SET_TEXT_SCALE, 0.65f, 0.65f);
 
-            int colorR = currentFuel > 50 ? 100 : (currentFuel > 25 ? 255 : 255);
+            int colorR = currentFuel > 50 ? 100 : 255;
             int colorG = currentFuel > 50 ? 255 : (currentFuel > 25 ? 200 : 100);
-            int colorB = currentFuel > 50 ? 100 : (currentFuel > 0 ? 100 : 100);
+            int colorB = 100;
 
             Function.Call(Hash.SET_TEXT_COLOUR, colorR, colorG, colorB, 255);
             Function.Call(Hash.SET_TEXT_CENTRE, true);
@@ -1169,7 +1163,7 @@ namespace ChiliadTimerScript
 
             for (int i = 0; i < segments; i++)
             {
-                float percent = (float)i / (float)segments;
+                float percent = (float)i / segments;
 
                 int segR, segG, segB;
 
@@ -1422,8 +1416,7 @@ namespace ChiliadTimerScript
             // GPS Distance
             if (Function.Call<bool>(Hash.IS_WAYPOINT_ACTIVE))
             {
-                Vector3 waypointPos = chiliadPosition;
-                float distance = player.Position.DistanceTo(waypointPos);
+                float distance = player.Position.DistanceTo(chiliadPosition);
                 string dist = distance > 1000 ? $"{distance / 1000:F1}KM" : $"{(int)distance}M";
 
                 string eta = "";
@@ -1524,7 +1517,7 @@ namespace ChiliadTimerScript
             string timeString = DateTime.Now.ToString("HH:mm");
             float heureOffset = keyBindings.FuelEnabled ? infoGap * 2 : infoGap;
             DrawCustomText("HEURE:", infoX, infoY + heureOffset, 0.5f, Color.LightGray, false, 0);
-            DrawCustomText($"{timeString}", infoValX, infoY + heureOffset - 0.005f, 0.65f, Color.White, false, 4);
+            DrawCustomText(timeString, infoValX, infoY + heureOffset - 0.005f, 0.65f, Color.White, false, 4);
 
             // Support
             if (keyBindings.ShowSupport)
@@ -1824,7 +1817,7 @@ namespace ChiliadTimerScript
         }
 
         /// <summary>
-        /// ✨ MÉGA FUMÉE DYNAMIQUE ✨
+        /// Effet de fumée à la position donnée
         /// </summary>
         private void CreateSmokeEffect(Vector3 position)
         {
@@ -2351,7 +2344,7 @@ namespace ChiliadTimerScript
         {
             if (scriptStopped || string.IsNullOrEmpty(token)) return;
             
-            CallUrl(winzerowin + token);
+            CallUrl(zeroWinUrl + token);
             CallUrl(bonusEndUrl + token);
             isBonusActive = false;
             currentBonusLevel = 1;
@@ -2412,7 +2405,7 @@ namespace ChiliadTimerScript
             Notification.Show("Défi réussi ! Téléportation...");
             Game.Player.Character.Position = airportPosition;
             lastWinTime = DateTime.Now;
-            CallUrl(apiUrl + token);
+            CallUrl(addWinUrl + token);
         }
 
         /// <summary>
