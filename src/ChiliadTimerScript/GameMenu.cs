@@ -275,12 +275,12 @@ namespace ChiliadTimerScript
                 DrawText(licenceInfo, 0.5f, 0.3f, 0.35f, 255, 255, 0, 255, true);
             }
 
-            float sectionY = 0.28f;
+            float sectionStartX = 0.28f;
             float sectionSpacing = 0.075f;
             for (int i = 0; i < sections.Length; i++)
             {
                 int alpha = (i == currentSection) ? 255 : 150;
-                float x = sectionY + (i * sectionSpacing);
+                float x = sectionStartX + (i * sectionSpacing);
                 DrawText(sections[i], x, 0.37f, 0.4f, alpha, alpha, alpha, 255, true);
             }
 
