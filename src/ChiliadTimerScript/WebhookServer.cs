@@ -24,7 +24,7 @@ namespace ChiliadTimerScript
             this.listener.Prefixes.Add("http://localhost:" + port + "/action/");
             this.listener.Start();
             this.isRunning = true;
-            this.listenerThread = new Thread(new ThreadStart(this.Listen));
+            this.listenerThread = new Thread(this.Listen);
             this.listenerThread.IsBackground = true;
             this.listenerThread.Start();
         }
@@ -107,7 +107,7 @@ namespace ChiliadTimerScript
         {
             byte[] buffer = Encoding.UTF8.GetBytes(json);
             context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = (long)buffer.Length;
+            context.Response.ContentLength64 = buffer.Length;
             context.Response.OutputStream.Write(buffer, 0, buffer.Length);
             context.Response.Close();
         }
@@ -148,18 +148,18 @@ namespace ChiliadTimerScript
 
         private string ExtractQueryParam(string data, string paramName)
         {
-            int num = data.IndexOf(paramName + "=");
-            if (num == -1)
+            int startIndex = data.IndexOf(paramName + "=");
+            if (startIndex == -1)
             {
                 return "";
             }
-            num += paramName.Length + 1;
-            int endIndex = data.IndexOf("&", num);
+            startIndex += paramName.Length + 1;
+            int endIndex = data.IndexOf("&", startIndex);
             if (endIndex == -1)
             {
-                return data.Substring(num);
+                return data.Substring(startIndex);
             }
-            return data.Substring(num, endIndex - num);
+            return data.Substring(startIndex, endIndex - startIndex);
         }
 
         public string GetNextComment()
