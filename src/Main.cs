@@ -215,7 +215,7 @@ namespace ChiliadTimerScript
             currentBonusLevel = 1;
 
             // Démarrage du serveur webhook si activé
-            if (keyBindings.WebhookEnabled)
+            if (keyBindings.WebhookEnabled && !scriptStopped)
             {
                 StartWebhookServer();
             }
@@ -1261,7 +1261,7 @@ namespace ChiliadTimerScript
                 string[] selectedAnimations;
                 string[] selectedAnimationNames;
 
-                if (player.Model.ToString() == "mp_m_freemode_01")
+                if (player.Model.Hash == new Model("mp_m_freemode_01").Hash)
                 {
                     selectedAnimations = maleDanceAnimations;
                     selectedAnimationNames = maleDanceAnimationNames;
@@ -1483,7 +1483,7 @@ namespace ChiliadTimerScript
                     barWidth, barHeight, 40, 40, 40, 255);
 
                 Function.Call(Hash.DRAW_RECT, barX - (barWidth * (1 - fuelPercent)) / 2, barY - 0.01f,
-                    barWidth * fuelPercent, barHeight, barColor.R, barColor.G, barColor.B, 255);
+                    barWidth * fuelPercent, barHeight, barColor.R, barColor.G, barColor.B, barColor.A);
             }
             else
             {
@@ -1788,7 +1788,7 @@ namespace ChiliadTimerScript
 
         private void CheckVehicleChange()
         {
-            if (!keyBindings.SmokeEffect) return;
+            if (!keyBindings.SmokeEffect && !keyBindings.FuelEnabled) return;
 
             Ped player = Game.Player.Character;
             Vehicle currentVehicle = player.IsInVehicle() ? player.CurrentVehicle : null;
@@ -1802,11 +1802,11 @@ namespace ChiliadTimerScript
                         currentFuel = 100f;
                     }
 
-                    if (currentVehicle != null)
+                    if (keyBindings.SmokeEffect && currentVehicle != null)
                     {
                         CreateSmokeEffect(currentVehicle.Position);
                     }
-                    else if (lastVehicle != null)
+                    else if (keyBindings.SmokeEffect && lastVehicle != null)
                     {
                         CreateSmokeEffect(player.Position);
                     }

@@ -83,7 +83,7 @@ namespace ChiliadTimerScript
                     if (string.IsNullOrWhiteSpace(line) || !line.Contains("="))
                         continue;
                     
-                    var parts = line.Split('=');
+                    var parts = line.Split(new[] { '=' }, 2);
                     if (parts.Length == 2)
                     {
                         string key = parts[0].Trim().ToUpper();

@@ -84,8 +84,8 @@ namespace ChiliadTimerScript
             try
             {
                 string query = context.Request.Url.Query.TrimStart('?');
-                string action = this.ExtractQueryParam(query, "action");
-                string param = this.ExtractQueryParam(query, "param");
+                string action = Uri.UnescapeDataString(this.ExtractQueryParam(query, "action").Replace("+", " "));
+                string param = Uri.UnescapeDataString(this.ExtractQueryParam(query, "param").Replace("+", " "));
                 
                 if (!string.IsNullOrEmpty(action))
                 {
